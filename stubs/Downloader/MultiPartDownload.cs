@@ -17,17 +17,12 @@ namespace Toqe.Downloader.Business.Download
     /// <summary>
     /// One byte range of a download; Length -1 reads to the end of the response.
     /// </summary>
-    public class DownloadPart
+    public class DownloadPart : DownloadRange
     {
         public DownloadPart(long start, long length)
+            : base(start, length)
         {
-            Start = start;
-            Length = length;
         }
-
-        public long Start { get; private set; }
-
-        public long Length { get; private set; }
 
         public long Received { get; set; }
 
