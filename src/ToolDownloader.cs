@@ -1,6 +1,7 @@
 using System;
 using System.Timers;
 using Toqe.Downloader.Business.Contract;
+using Toqe.Downloader.Business.Contract.Enums;
 using Toqe.Downloader.Business.DownloadBuilder;
 using Toqe.Downloader.Business.Download;
 using Toqe.Downloader.Business.Observer;
@@ -39,6 +40,13 @@ namespace ToolBox
 			timer.Elapsed += (p, q) => Console.WriteLine("Progress: " + progressMonitor.GetCurrentProgressPercentage(download) * 100 + "% (" + progressMonitor.GetCurrentProgressInBytes(download) / 1024 +
 				" of " + progressMonitor.GetTotalFilesizeInBytes(download) / 1024 + " KiB)   Speed: " +
 				 speedMonitor.GetCurrentBytesPerSecond() / 1024 + " KiB/sec.   State: " + download.State);
+			timer.Elapsed += (p, q) =>
+			{
+				if (download.State == DownloadState.Finished || download.State == DownloadState.Cancelled || download.State == DownloadState.Stopped)
+				{
+					timer.Stop();
+				}
+			};
 			timer.Start();
 			download.Start();
 		}

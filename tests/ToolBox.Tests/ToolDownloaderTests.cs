@@ -15,8 +15,11 @@ namespace ToolBox.Tests
         int rangeRequests;
 
         [Fact]
-        public void DownloadToolFetchesTheFileWholeInSeveralParts()
+        public void DownloadToolFetchesTheFileWholeInSeveralPartsAndThenStopsReporting()
         {
+            StringWriter output = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(output));
             new Random(1).NextBytes(content);
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -42,6 +45,16 @@ namespace ToolBox.Tests
                 Assert.True(rangeRequests > 1, "the file came in one part");
             }
             File.Delete(local);
+            Thread.Sleep(1500);
+            int reports = ProgressLines(output);
+            Thread.Sleep(2500);
+            Console.SetOut(console);
+            Assert.Equal(reports, ProgressLines(output));
+        }
+
+        static int ProgressLines(StringWriter output)
+        {
+            return output.ToString().Split('\n').Count(line => line.StartsWith("Progress: "));
         }
 
         void Serve(HttpListenerContext context)
