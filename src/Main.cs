@@ -31,11 +31,11 @@ namespace ToolBox
             // set accent color source
             if (File.Exists(res))
             {
-                rd_toolBoxAccent.Source = new Uri(res);
+                rd_toolBoxAccent.Source = new Uri(Path.GetFullPath(res));
             }
             if(File.Exists(language))
             {
-                rd_toolBoxLanguage.Source = new Uri(language);
+                rd_toolBoxLanguage.Source = new Uri(Path.GetFullPath(language));
             }
 
             // set main window attributes
@@ -83,7 +83,10 @@ namespace ToolBox
             }
 
             string lang = @"pack://application:,,,/ToolBox;component/Languages/" + language +".xaml";
-            rd_toolBoxLanguage.Source = new Uri(lang, UriKind.RelativeOrAbsolute);
+            if (!File.Exists(language))
+            {
+                rd_toolBoxLanguage.Source = new Uri(lang, UriKind.RelativeOrAbsolute);
+            }
 
             Resource.MergedDictionaries.Add(rd_toolBoxAccent);
             Resource.MergedDictionaries.Add(rd_toolBoxLanguage);
@@ -98,6 +101,9 @@ namespace ToolBox
         public void Dispose()
         {
             vm.Dispose();
+            Resource.MergedDictionaries.Remove(rd_dralarix);
+            Resource.MergedDictionaries.Remove(rd_toolBoxAccent);
+            Resource.MergedDictionaries.Remove(rd_toolBoxLanguage);
             MainWindow = null;    
         }
     }
