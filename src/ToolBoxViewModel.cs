@@ -146,6 +146,7 @@ namespace ToolBox
                 info.ShowOpen = false;
                 info.ShowProgressBar = false;
                 info.IsDownloading = false;
+                info.IsInterrupted = true;
                 DisposeDownloader(args.Download);
                 Console.WriteLine("Download_DownloadCancelled!");
             }
@@ -166,7 +167,7 @@ namespace ToolBox
 
                 Tools.ForEach(p =>
                 {
-                    if (p.IsDownloading == false)
+                    if (p.IsDownloading == false && p.IsInterrupted)
                     {
                         if (p.Software_platform == "WIN")
                         {
@@ -304,6 +305,7 @@ namespace ToolBox
                     Tools = (List<DralaRixToolBoxInfo>)JsonConvert.DeserializeObject(jsonString, typeof(List<DralaRixToolBoxInfo>));
                     if (Tools == null)
                     {
+                        ViewState = State.LoadFailed;
                         return;
                     }
                     Tools.ForEach(p =>
@@ -345,6 +347,11 @@ namespace ToolBox
         public void SetTools(string dataString)
         {
             Tools = (List<DralaRixToolBoxInfo>)JsonConvert.DeserializeObject(dataString, typeof(List<DralaRixToolBoxInfo>));
+            if (Tools == null)
+            {
+                ViewState = State.LoadFailed;
+                return;
+            }
             Tools.ForEach(p =>
             {
                 string n;
@@ -421,6 +428,7 @@ namespace ToolBox
                             info.ProgressValue = 0;
                             info.LocalFilePath = System.IO.Path.Combine(localSavedPath, appFileName);
                             info.CanInstall = false;
+                            info.IsInterrupted = false;
                             if (!File.Exists(Path.Combine(localSavedPath, cfgFileName)) && File.Exists(Path.Combine(localSavedPath, appFileName)))
                             {
                                 File.Delete(Path.Combine(localSavedPath, appFileName));
@@ -495,7 +503,10 @@ namespace ToolBox
 
         public void Dispose()
         {
-            Tools.Clear();
+            if (Tools != null)
+            {
+                Tools.Clear();
+            }
         }
     }
 }

@@ -66,6 +66,11 @@ namespace ToolBox.Core
         public string InstalledPath { get; set; }
 
         /// <summary>
+        /// 下载失败而中断, 网络恢复时重新下载
+        /// </summary>
+        public bool IsInterrupted { get; set; }
+
+        /// <summary>
         /// 启动按钮可见性
         /// </summary>
         public bool ShowOpen
