@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Windows;
 using ToolBox.Core;
 using WebLogWrapper;
@@ -26,7 +25,7 @@ namespace ToolBoxHost
                 Version = "6.4.0.0",
                 Version_ID = 25
             };
-            ToolsData.GetInstance().GetTools(logInfo, json => new ToolBox.Main().ShowToolBox(args.Length > 0 ? Path.GetFullPath(args[0]) : "", "en-US", null));
+            ToolsData.GetInstance().GetTools(logInfo, json => new ToolBox.Main().ShowToolBox(args.Length > 0 ? args[0] : "", "en-US", null));
         }
     }
 }
