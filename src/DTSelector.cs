@@ -11,8 +11,8 @@ namespace ToolBox
         {
             var element = container as ContentPresenter;
             
-            var template1 = element.TryFindResource("LoadingTemplate");
-            var template2 = element.TryFindResource("ToolDetailsTemplate");
+            var loadingTemplate = element.TryFindResource("LoadingTemplate");
+            var toolDetailsTemplate = element.TryFindResource("ToolDetailsTemplate");
             if(item != null)
             {
                 if(item is State)
@@ -20,9 +20,9 @@ namespace ToolBox
                     switch((State)item)
                     {
                         case State.Loading:
-                            return (DataTemplate)template1;
+                            return (DataTemplate)loadingTemplate;
                         case State.LoadComplete:
-                            return (DataTemplate)template2;
+                            return (DataTemplate)toolDetailsTemplate;
                     }
                 }
             }

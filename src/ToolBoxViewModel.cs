@@ -80,11 +80,11 @@ namespace ToolBox
             Uri downloadFileUri = new Uri(info.Software_downloadurl);
             SimpleWebRequestBuilder webRequestBuilder = new SimpleWebRequestBuilder();
             DownloadChecker downloadChecker = new DownloadChecker();
-            SimpleDownloadBuilder simpleSsimpleDownloadBuilder = new SimpleDownloadBuilder(webRequestBuilder, downloadChecker);
+            SimpleDownloadBuilder simpleDownloadBuilder = new SimpleDownloadBuilder(webRequestBuilder, downloadChecker);
             int retryPauseInMilliseconds = 15000;
             int pauseBetweenRetriesInMilliseconds = 5000;
             int? retries = 100;
-            ResumingDownloadBuilder downloadBuilder = new ResumingDownloadBuilder(retryPauseInMilliseconds, pauseBetweenRetriesInMilliseconds, retries, simpleSsimpleDownloadBuilder);
+            ResumingDownloadBuilder downloadBuilder = new ResumingDownloadBuilder(retryPauseInMilliseconds, pauseBetweenRetriesInMilliseconds, retries, simpleDownloadBuilder);
             List<DownloadRange> ranges = new List<DownloadRange>();
             int bufferSize = 4096;
             int connectionCount = 5;
@@ -230,10 +230,10 @@ namespace ToolBox
                 DralaRixToolBoxInfo info = (args.Download as MultiPartDownload).Tag as DralaRixToolBoxInfo;
                 info.ShowProgressBar = false;
                 info.IsDownloading = false;
-                var pd = Path.GetDirectoryName(info.LocalFilePath) + "\\" + Path.GetFileNameWithoutExtension(info.LocalFilePath) + ".download.cfg";
-                if (File.Exists(pd))
+                var cfgFilePath = Path.GetDirectoryName(info.LocalFilePath) + "\\" + Path.GetFileNameWithoutExtension(info.LocalFilePath) + ".download.cfg";
+                if (File.Exists(cfgFilePath))
                 {
-                    File.Delete(pd);
+                    File.Delete(cfgFilePath);
                 }
                 DisposeDownloader(args.Download);
                 try
@@ -242,7 +242,7 @@ namespace ToolBox
                     {
                         Process p = Process.Start(info.LocalFilePath);
                         p.EnableRaisingEvents = true;
-                        p.Exited += (q, w) =>
+                        p.Exited += (o, e) =>
                         {
                             if (RegistryHelper.IsRegistryExist(Registry.LocalMachine, @"Software\Microsoft\Windows\CurrentVersion\Uninstall", info.Software_installname))
                             {
@@ -310,13 +310,13 @@ namespace ToolBox
                     }
                     Tools.ForEach(p =>
                     {
-                        string reg;
+                        string registryPath;
                         if (RegistryHelper.IsRegistryExist(Registry.LocalMachine, @"Software\Microsoft\Windows\CurrentVersion\Uninstall", p.Software_installname))
                         {
-                            reg = RegistryHelper.GetRegistryData(Registry.LocalMachine, @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + p.Software_installname, "DisplayIcon");
-                            if (File.Exists(reg))
+                            registryPath = RegistryHelper.GetRegistryData(Registry.LocalMachine, @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + p.Software_installname, "DisplayIcon");
+                            if (File.Exists(registryPath))
                             {
-                                p.InstalledPath = reg;
+                                p.InstalledPath = registryPath;
                                 p.ImageOpacity = 1;
                                 p.ShowInstall = false;
                                 p.ShowCancel = false;
@@ -354,10 +354,10 @@ namespace ToolBox
             }
             Tools.ForEach(p =>
             {
-                string n;
-                if (IsToolInstalled(p, out n))
+                string installedPath;
+                if (IsToolInstalled(p, out installedPath))
                 {
-                    p.InstalledPath = n;
+                    p.InstalledPath = installedPath;
                     p.ImageOpacity = 1;
                     p.ShowInstall = false;
                     p.ShowCancel = false;
