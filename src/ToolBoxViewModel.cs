@@ -42,7 +42,6 @@ namespace ToolBox
             }
         }
 
-        string localFilePath = string.Empty;
         readonly string localSavedPath = Path.GetTempPath();
         Window MessageDialog_NetworkBroken;
         List<DralaRixToolBoxInfo> tools = new List<DralaRixToolBoxInfo>();
@@ -94,7 +93,7 @@ namespace ToolBox
             speedMonitor.Attach(download);
             DownloadProgressMonitor progressMonitor = new DownloadProgressMonitor();
             progressMonitor.Attach(download);
-            Downloader.Business.Observer.DownloadPersisted saver = new Downloader.Business.Observer.DownloadPersisted(System.IO.Path.Combine(Path.GetDirectoryName(localPath), Path.GetFileNameWithoutExtension(localPath) + ".download.cfg")) { SaveListIntervalInSeconds = 3 };
+            Downloader.Business.Observer.DownloadPersisted saver = new Downloader.Business.Observer.DownloadPersisted(Path.Combine(Path.GetDirectoryName(localPath), Path.GetFileNameWithoutExtension(localPath) + ".download.cfg")) { SaveListIntervalInSeconds = 3 };
 
             saver.Attach(download);
             DownloadToFileSaver fileSaver = new DownloadToFileSaver(localPath);
@@ -131,10 +130,10 @@ namespace ToolBox
         public void DisposeDownloader(IDownload downloader)
         {
             ((downloader as MultiPartDownload).Tag as DralaRixToolBoxInfo).Downloader = null;
-            NetworkStatus.AvailabilityChanged -= new NetworkStatusChangedHandler(NetworkStatus_AvailabilityChanged);
+            NetworkStatus.AvailabilityChanged -= NetworkStatus_AvailabilityChanged;
         }
 
-        private void Download_DownloadCancelled(Toqe.Downloader.Business.Contract.Events.DownloadCancelledEventArgs args)
+        private void Download_DownloadCancelled(DownloadCancelledEventArgs args)
         {
             if (args.Download != null && args.Download is MultiPartDownload)
             {
@@ -196,7 +195,7 @@ namespace ToolBox
             }
         }
 
-        private void Download_DownloadStopped(Toqe.Downloader.Business.Contract.Events.DownloadEventArgs args)
+        private void Download_DownloadStopped(DownloadEventArgs args)
         {
             DralaRixToolBoxInfo info = (args.Download as MultiPartDownload).Tag as DralaRixToolBoxInfo;
             info.ImageOpacity = 0.5;
@@ -211,7 +210,7 @@ namespace ToolBox
             Console.WriteLine("Download_DownloadStopped!");
         }
 
-        private void Download_DownloadStarted(Toqe.Downloader.Business.Contract.Events.DownloadStartedEventArgs args)
+        private void Download_DownloadStarted(DownloadStartedEventArgs args)
         {
             DralaRixToolBoxInfo info = ((args.Download as MultiPartDownload).Tag as DralaRixToolBoxInfo);
             info.ShowInstall = false;
@@ -223,7 +222,7 @@ namespace ToolBox
             Console.WriteLine("Start download!");
         }
 
-        private void Download_DownloadCompleted(Toqe.Downloader.Business.Contract.Events.DownloadEventArgs args)
+        private void Download_DownloadCompleted(DownloadEventArgs args)
         {
             lock (_lock)
             {
@@ -302,7 +301,7 @@ namespace ToolBox
             {
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
                 {
-                    Tools = (List<DralaRixToolBoxInfo>)JsonConvert.DeserializeObject(jsonString, typeof(List<DralaRixToolBoxInfo>));
+                    Tools = JsonConvert.DeserializeObject<List<DralaRixToolBoxInfo>>(jsonString);
                     if (Tools == null)
                     {
                         ViewState = State.LoadFailed;
@@ -346,7 +345,7 @@ namespace ToolBox
 
         public void SetTools(string dataString)
         {
-            Tools = (List<DralaRixToolBoxInfo>)JsonConvert.DeserializeObject(dataString, typeof(List<DralaRixToolBoxInfo>));
+            Tools = JsonConvert.DeserializeObject<List<DralaRixToolBoxInfo>>(dataString);
             if (Tools == null)
             {
                 ViewState = State.LoadFailed;
@@ -420,13 +419,13 @@ namespace ToolBox
                     {
                         if (info.Software_platform.Equals("WIN"))
                         {
-                            string appFileName = Path.GetFileName(((DralaRixToolBoxInfo)p).Software_downloadurl);
-                            string cfgFileName = Path.GetFileNameWithoutExtension(((DralaRixToolBoxInfo)p).Software_downloadurl) + ".download.cfg";
+                            string appFileName = Path.GetFileName(info.Software_downloadurl);
+                            string cfgFileName = Path.GetFileNameWithoutExtension(info.Software_downloadurl) + ".download.cfg";
 
                             info.ShowProgressBar = true;
                             info.ImageOpacity = 0.1;
                             info.ProgressValue = 0;
-                            info.LocalFilePath = System.IO.Path.Combine(localSavedPath, appFileName);
+                            info.LocalFilePath = Path.Combine(localSavedPath, appFileName);
                             info.CanInstall = false;
                             info.IsInterrupted = false;
                             if (!File.Exists(Path.Combine(localSavedPath, cfgFileName)) && File.Exists(Path.Combine(localSavedPath, appFileName)))
@@ -437,7 +436,7 @@ namespace ToolBox
                             {
                                 File.Delete(Path.Combine(localSavedPath, cfgFileName));
                             }
-                            Task.Factory.StartNew(() => DownloadTools((DralaRixToolBoxInfo)p, System.IO.Path.Combine(localSavedPath, appFileName)));
+                            Task.Factory.StartNew(() => DownloadTools(info, Path.Combine(localSavedPath, appFileName)));
                         }
                         else
                         {

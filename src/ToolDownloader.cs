@@ -23,7 +23,7 @@ namespace ToolBox
 			SimpleDownloadBuilder simpleBuilder = new SimpleDownloadBuilder(webRequestBuilder, downloadChecker);
 			int retryPauseInMilliseconds = 10000;
 			int pauseBetweenRetriesInMilliseconds = 5000;
-			int? retries = new int?(100);
+			int? retries = 100;
 			ResumingDownloadBuilder downloadBuilder = new ResumingDownloadBuilder(retryPauseInMilliseconds, pauseBetweenRetriesInMilliseconds, retries, simpleBuilder);
 			int bufferSize = 4096;
 			int connectionCount = 20;

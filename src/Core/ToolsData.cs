@@ -195,8 +195,6 @@ namespace ToolBox.Core
         public void GetTools(WebLogWrapper.WebLogInfo logInfo, Action<string> callback)
         {
             string retStr = string.Empty;
-            string path = string.Empty;
-            string url = string.Empty;
 
             // Language ID 3082 is rewritten to 1034 in the caller's logInfo itself, so both the
             // user log and the catalogue request use 1034.
